@@ -131,7 +131,7 @@ namespace GnssTool.NMEA.Sources
                 _lines = File.ReadAllLines(FileName).Where(l => l.Trim().Length > 0).ToArray();
                 _next = 0;
                 Progress = 0;
-                _timer = new Timer(Tick, null, 0, Period);
+                _timer = new Timer(Tick, null, Period, Period);
             }
             return true;
         }
