@@ -171,6 +171,8 @@ namespace GpsPlugin
 
         public BlackBoxRecorder()
         {
+            // DotNetZip needs the IBM437 code page, which .NET has only from this provider.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             Writeback = BlackBoxRecorder.DEFAULT_WRITEBACK;
             PermanentStorage = BlackBoxRecorder.DEFAULT_PERMANENT_STORAGE;
             TemporaryStorage = BlackBoxRecorder.DEFAULT_TEMPORARY_STORAGE;

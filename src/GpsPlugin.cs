@@ -72,6 +72,9 @@ namespace GpsPlugin {
 		[Import(typeof(IMapPlugin))]
 		private IMapPlugin _agrMapWindow = null;
 
+		[Import(typeof(IMEFManager))]
+		private IMEFManager _mefManager = null;
+
 		#endregion IMPORTS
 
 
@@ -183,6 +186,7 @@ namespace GpsPlugin {
 			try {
 				Logger.Info("+");
 
+				MEFManager = _mefManager;
 				this._properties.Updated += new EventHandler(_properties_Updated);
 
 				this._eventManager.RegisterEvent(this, NAVIS_START_MSG);
@@ -1179,6 +1183,8 @@ namespace GpsPlugin {
 		public static ICommand GetSaveBlackBoxCommand() {
 			return new DelegateCommand(p => {
 				try {
+					string fileName = MEFManager.GetExportedValue<GpsPlugin>().BlackBox.Backup();
+					MessageBox.Show("Záznam černé skříňky byl uložen do souboru:\n" + fileName, "Černá skříňka");
 				}
 				catch (Exception e) {
 					Logger.Error(e.Message, e);
