@@ -284,6 +284,7 @@ namespace GpsPlugin {
 				this._caster.IsChecksumEnabled = _properties.IsChecksumEnabled;
 
 				this._isAntenaCalibrationEnabled = _properties.IsAntenaCalibrationEnabled;
+				this._positionStack.SetNewQueue(_properties.PositionSmoothing);
 			}
 
 			Logger.Debug("ended");
@@ -560,6 +561,7 @@ namespace GpsPlugin {
 			if (_isNavisStarted && !_isDisposing) {
 
 				Application.Current.Dispatcher.Invoke(new Action(() => {
+					SendNotify("E", message);
 				}));
 			}
 		}
@@ -581,7 +583,8 @@ namespace GpsPlugin {
 			// degrees. Example: x = 1, y = 1 gives magnitude √2 and 45°.
 			var angle = Math.Atan2(x, y) * 180 / Math.PI;
 
-			return coordinate.TranslateByDegree(magnitude, angle);
+			// The offset is in the ship's frame, so it turns with the course.
+			return coordinate.TranslateByDegree(magnitude, course + angle);
 		}
 
 		private double GetAngle(double course) {
@@ -655,6 +658,7 @@ namespace GpsPlugin {
 						case "GGA": {
 								GGAFormatter gga = new GGAFormatter(e as ParametricSentence);
 								_positionStack.Add(gga);
+								this.FixQuality = gga.Quality;
 
 								PluginEvent pe = new PluginEvent(PUBLISHED_MESSAGES[(int)PublishedMessages.Status]);
 								pe.Data.Add("satelitesCnt", (int)gga.SatelitesCount);

@@ -49,8 +49,7 @@ namespace GpsPlugin
         public event EventHandler Stoped;
 
         /// <summary>
-        /// This field is never passed to the watcher in Start, so changing it has no effect on the
-        /// events.
+        /// Handed to the watcher in Start.
         /// </summary>
         public double MovementThreshold = 0.0;
         public int StartTimeout = DEFAULT_START_TIMEOUT;
@@ -60,12 +59,12 @@ namespace GpsPlugin
         private bool _disposing = false;
 
         /// <summary>
-        /// Only the init timeout is taken from the configuration. The movement threshold is not
-        /// used.
+        /// The init timeout and the movement threshold are taken from the configuration.
         /// </summary>
         public LocationSensorsSource(LocationSensorSourceConfig configuration) 
         {
             StartTimeout = configuration.LocationSensorInitTimeout;
+            MovementThreshold = configuration.LocationMovementThreshold;
         }
 
         /// <summary>
@@ -74,6 +73,7 @@ namespace GpsPlugin
         public void Start()
         {
             _watcher = new GeoCoordinateWatcher(GeoPositionAccuracy.High);
+            _watcher.MovementThreshold = MovementThreshold;
             _watcher.PositionChanged += new EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>>(_watcher_PositionChanged);
             _watcher.StatusChanged += new EventHandler<GeoPositionStatusChangedEventArgs>(_watcher_StatusChanged);
 
@@ -81,17 +81,15 @@ namespace GpsPlugin
             // prompt.
             _watcher.TryStart(false, TimeSpan.FromSeconds(StartTimeout));
 
-            // Stop returns early here because IsStarted is still false, so the watcher stays
-            // alive.
+            // Set before the check, so that Stop closes the watcher and raises Stoped when
+            // permission was refused.
+            IsStarted = true;
             if (_watcher.Permission != GeoPositionPermission.Granted)
             {
                 logger.Debug("Watcher initialization. Permitions to access loacation not granted or locational sensor not available.");
                 Stop();
             }
 
-            // Reached even when permission was refused, so IsStarted ends up true in that case
-            // too.
-            IsStarted = true;
             logger.Debug("Geo coordinate watcher started");
         }
 

@@ -73,15 +73,15 @@ namespace GpsPlugin.NMEA
         private bool _isWindowVisible = false;
         
         /// <summary>
-        /// MaxLines and MinLines both start at MAX_LINES, so trimming drops only the one oldest
-        /// line and the window keeps 200 lines.
+        /// MaxLines starts at MAX_LINES and MinLines at MIN_LINES, so the 201st message cuts the
+        /// list back to 100.
         /// </summary>
         public NMEAWindow()
         {
             InitializeComponent();
             Title = "NMEA zprávy";
             MaxLines = MAX_LINES;
-            MinLines = MAX_LINES;
+            MinLines = MIN_LINES;
             DataContext = _context;
         }
 
@@ -129,7 +129,7 @@ namespace GpsPlugin.NMEA
         }
 
         /// <summary>
-        /// Buffer limits for AddNMEA; MIN_LINES is not assigned anywhere in this class.
+        /// Buffer limits for AddNMEA.
         /// </summary>
         const int MAX_LINES = 200;
         const int MIN_LINES = 100;
