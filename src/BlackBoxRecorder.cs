@@ -42,8 +42,9 @@ namespace GpsPlugin
 
         private BlockingCollection<BlackBoxRecord> _queue = new BlockingCollection<BlackBoxRecord>(new ConcurrentQueue<BlackBoxRecord>());
 
-        private string _temporaryStorage = BlackBoxRecorder.DEFAULT_TEMPORARY_STORAGE;
-        private string _permanentStorage = BlackBoxRecorder.DEFAULT_PERMANENT_STORAGE;
+        // Set by the constructor through the setters, which create the folders.
+        private string _temporaryStorage;
+        private string _permanentStorage;
         private string _fileName = FILENAME;
         private int _timeLoop = MINIMUM_TIME_LOOP;
         private OutputType _target = OutputType.Zip;

@@ -44,6 +44,8 @@ namespace GpsPlugin.Tests
 
             // As GpsPlugin.CreateSource joins them: started, then added to the caster.
             var source = new FileSourceHandlerNPC("GNSS", file, 200, 3);
+            var progress = new List<double>();
+            source.PropertyChanged += (s, e) => { if (e.PropertyName == "Progress") lock (progress) progress.Add(source.Progress); };
             source.Start();
             caster.AddSource(source);
             WaitUntil(() => { lock (events) return events.Count >= 9; });
@@ -57,7 +59,7 @@ namespace GpsPlugin.Tests
                 "C GNSS !AIVDM,2,1,3,B,55P5TL01VIaAL@7WKO@mBplU@<PDhh000000001S;AJ::4A80?4i@E53,0*3E\r\n",
                 "C GNSS !AIVDM,2,2,3,B,1@0000000000000,2*55\r\n", "P VDM group of 2",
             }, events.Take(9));
-            Assert.Equal(1.0, source.Progress);
+            Assert.Equal(new[] { 0, 0.5, 1.0 }, progress.Take(3));
         }
 
         [Fact]
