@@ -1,5 +1,5 @@
 // Working replacement for the GnssTool.NMEA library: serial, file and virtual sources and the
-// serial port settings.
+// serial port settings. The file source starts again from the first line at the end of its file.
 using System;
 using System.IO;
 using System.IO.Ports;
