@@ -193,7 +193,7 @@ namespace GnssTool.NMEA.Sources
         private static readonly int[] BaudRates = { 4800, 38400, 9600, 19200, 57600, 115200 };
 
         /// <summary>How long each port and baud rate is listened to, in milliseconds.</summary>
-        public int ListenTime = 2500;
+        private const int ListenTime = 2500;
 
         public event EventHandler<SerialPortDetectorProgressEventArgs> Progress;
 
