@@ -194,7 +194,6 @@ namespace GpsPlugin {
 
 				Logger.Info("+ BlackBox");
 				this.BlackBox = new BlackBoxRecorder();
-				this.BlackBox.Restart();
 
 				Logger.Info("+ caster");
 				this._caster = new NmeaCasterNPC();
@@ -332,12 +331,10 @@ namespace GpsPlugin {
 		public override void NotifyEvent(IPluginInfo sender, PluginEvent e) {
 			switch (e.Name) {
 				case NAVIS_START_MSG:
+					// Set first, so errors of this first start reach the host.
+					_isNavisStarted = true;
 					this.ApplyProperties();
 					this.Start();
-					// The flag is set only after Start returns; if ApplyProperties or Start
-					// throws, errors stay unreported and property updates do not restart the
-					// sources.
-					_isNavisStarted = true;
 					break;
 				case NAVIS_STOP_MSG:
 					this.Stop();

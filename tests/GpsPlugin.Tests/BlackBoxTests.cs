@@ -53,6 +53,17 @@ namespace GpsPlugin.Tests
             }
         }
 
+        [Fact]
+        public void StartUpKeepsThePreviousRunInFullName0()
+        {
+            // Two runs in a row, each creating its recorder as GpsPlugin.OnImportsSatisfied does,
+            // on the default temporary folder.
+            using (var first = new BlackBoxRecorder { Writeback = 0 })
+                Record(first, "GNSS", "first run");
+            using (var second = new BlackBoxRecorder { Writeback = 0 })
+                Assert.Equal(new[] { "GNSS:first run" }, Sources(ZipText(second.FullName0)));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
