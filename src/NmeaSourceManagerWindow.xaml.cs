@@ -309,7 +309,11 @@ namespace GpsPlugin
 
         private void PauseButton_Click(object sender, RoutedEventArgs e)
         {
-            // Pause is applied to every caster source, with no check of the toggle buttons.
+            // Pause is applied to every caster source, and to the replay when its toggle is checked.
+            if (replayCheckBox.IsChecked.HasValue && replayCheckBox.IsChecked.Value)
+            {
+                _container.BBSource.Pause();
+            }
             _container.Caster.Sources.AsParallel().ForAll(source => { source.Pause(); });
 
         }

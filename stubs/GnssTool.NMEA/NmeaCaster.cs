@@ -23,10 +23,10 @@ namespace GnssTool.NMEA
 
         private readonly ConcurrentDictionary<SourceHandler, SourceState> _states = new ConcurrentDictionary<SourceHandler, SourceState>();
         private readonly Timer _timeoutTimer;
+        private readonly List<SourceHandler> _sources = new List<SourceHandler>();
 
         public NmeaCaster()
         {
-            Sources = new List<SourceHandler>();
             TimeoutInterval = 5;
             _timeoutTimer = new Timer(CheckTimeouts, null, 500, 500);
         }
@@ -36,7 +36,11 @@ namespace GnssTool.NMEA
             foreach (var source in sources) AddSource(source);
         }
 
-        public List<SourceHandler> Sources { get; private set; }
+        /// <summary>A copy of the source list, taken under its lock.</summary>
+        public List<SourceHandler> Sources
+        {
+            get { lock (_sources) return new List<SourceHandler>(_sources); }
+        }
 
         /// <summary>When set, a sentence whose *hh checksum is missing or wrong is dropped.</summary>
         public bool IsChecksumEnabled { get; set; }
@@ -51,22 +55,22 @@ namespace GnssTool.NMEA
 
         public virtual void AddSource(SourceHandler source)
         {
-            lock (Sources)
+            lock (_sources)
             {
-                if (Sources.Contains(source)) return;
+                if (_sources.Contains(source)) return;
                 _states[source] = new SourceState();
                 source.Received += Source_Received;
-                Sources.Add(source);
+                _sources.Add(source);
             }
         }
 
         public virtual void RemoveSource(SourceHandler source)
         {
-            lock (Sources)
+            lock (_sources)
             {
                 if (source == null) return;
                 source.Received -= Source_Received;
-                Sources.Remove(source);
+                _sources.Remove(source);
                 SourceState state;
                 _states.TryRemove(source, out state);
             }
@@ -74,17 +78,17 @@ namespace GnssTool.NMEA
 
         public virtual void RemoveSource(string id)
         {
-            lock (Sources)
+            lock (_sources)
             {
-                foreach (var source in Sources.Where(s => s.Name == id).ToArray()) RemoveSource(source);
+                foreach (var source in _sources.Where(s => s.Name == id).ToArray()) RemoveSource(source);
             }
         }
 
         public virtual void ClearSources()
         {
-            lock (Sources)
+            lock (_sources)
             {
-                foreach (var source in Sources.ToArray()) RemoveSource(source);
+                foreach (var source in _sources.ToArray()) RemoveSource(source);
             }
         }
 
