@@ -9,6 +9,7 @@ using NLog;
 using NLog.Config;
 using NLog.Targets;
 using GnssTool.NMEA;
+using Telerik.Windows.Controls;
 
 namespace GpsPlugin
 {
@@ -90,6 +91,32 @@ namespace GpsPlugin
         protected override FrameworkElement GetRegistrationControl()
         {
             return new RibbonSeparator();
+        }
+    }
+
+    /// <summary>
+    /// Saves the black box to permanent storage; placed after SaveBlackBoxSeparator.
+    /// </summary>
+    public class SaveBlackBoxCommandBtn : MenuControl
+    {
+        protected override MenuControlRegistration GetRegistration()
+        {
+            return new MenuControlRegistration
+                       {
+                           Path = "HomeRibbonTab/NavigationRibbonGroup",
+                           Index = 1,
+                           MenuType = MenuControlType.Button
+                       };
+        }
+
+        protected override FrameworkElement GetRegistrationControl()
+        {
+            return new RadRibbonButton
+            {
+                Text = "Černá skříňka",
+                ToolTip = "Uložit záznam černé skříňky",
+                Command = GpsPlugin.GetSaveBlackBoxCommand()
+            };
         }
     }
 }
