@@ -1,13 +1,15 @@
 // The host's part, and no more: composes the plug-in's parts with the GisCore stand-in's services,
-// starts GPS on the NMEA file named on the command line and prints each event the plug-ins publish.
+// starts GPS on the NMEA file named on the command line, shows the plug-in's ribbon parts, windows
+// and settings page in one window and prints each event the plug-ins publish.
 using System;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
 using System.Linq;
 using System.Windows;
-using System.Windows.Threading;
+using System.Windows.Controls;
 using GisCore;
 using GisCore.Configuration;
+using GisCore.WindowComponents;
 using GpsPlugin;
 
 namespace GpsPluginExample
@@ -18,7 +20,6 @@ namespace GpsPluginExample
         public static void Main(string[] args)
         {
             var file = args.Length > 0 ? args[0] : "example/sample.nmea";
-            var seconds = args.Length > 1 ? int.Parse(args[1]) : 10;
 
             var application = new Application();
             var catalog = new AggregateCatalog(
@@ -43,12 +44,20 @@ namespace GpsPluginExample
                 var events = container.GetExportedValue<IPluginEventManager>();
                 events.RaiseEvent(null, new PluginEvent("start"));
 
+                // The ribbon parts in one row; below, a tab for each plug-in window and one for the
+                // settings page.
+                var menu = new StackPanel { Orientation = Orientation.Horizontal };
+                foreach (var part in container.GetExportedValues<MenuControl>()) menu.Children.Add(part.Control);
+                var tabs = new TabControl();
+                foreach (var window in container.GetExportedValues<IPluginWindow>()) tabs.Items.Add(new TabItem { Header = window.Title, Content = window });
+                tabs.Items.Add(new TabItem { Header = "Nastavení", Content = properties.GetControl() });
+                var panel = new DockPanel();
+                DockPanel.SetDock(menu, Dock.Top);
+                panel.Children.Add(menu);
+                panel.Children.Add(tabs);
+
                 // The dispatcher runs while GPS does: the plug-in reports through it.
-                var frame = new DispatcherFrame();
-                var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(seconds) };
-                timer.Tick += (s, e) => { timer.Stop(); frame.Continue = false; };
-                timer.Start();
-                Dispatcher.PushFrame(frame);
+                application.Run(new Window { Title = "GpsPlugin", Content = panel, Width = 900, Height = 600 });
 
                 events.RaiseEvent(null, new PluginEvent("stop"));
             }
