@@ -337,6 +337,8 @@ namespace GpsPlugin {
 					this.Start();
 					break;
 				case NAVIS_STOP_MSG:
+					// Cleared, so later settings updates do not start the sources again.
+					_isNavisStarted = false;
 					this.Stop();
 					break;
 				default:
@@ -684,7 +686,7 @@ namespace GpsPlugin {
 								}
 								else if ((gsa.Mode == GSAFormatter.TOperatingMode.Manual && gsa.FixMode == GSAFormatter.TFixMode.Fix3D) || gsa.PDOP > PDOP_ERROR_LIMIT ||
 										 gsa.HDOP > PDOP_ERROR_LIMIT) {
-									quality = Quality.Received;
+									quality = Quality.Bad;
 								}
 								else if ((gsa.PDOP > PDOP_WARNING_LIMIT) || (gsa.HDOP > PDOP_WARNING_LIMIT)) {
 
@@ -692,7 +694,7 @@ namespace GpsPlugin {
 
 								}
 								else {
-									quality = Quality.Bad;
+									quality = Quality.Received;
 								}
 
 								PluginEvent pe = new PluginEvent(PUBLISHED_MESSAGES[(int)PublishedMessages.Status]);

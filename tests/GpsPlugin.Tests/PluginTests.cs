@@ -1,6 +1,13 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text;
+using GisCore;
+using GisCore.StateEvents;
+using GnssTool.NMEA;
 using GnssTool.NMEA.Formatters;
 using GnssTool.NMEA.Sentences;
 using Xunit;
@@ -21,6 +28,69 @@ namespace GpsPlugin.Tests
             Assert.True(stoped);
             Assert.False(source.IsStarted);
             Assert.False(source.IsFix);
+        }
+
+        /// <summary>The host's event manager: keeps what the plug-in raises.</summary>
+        private class EventLog : IPluginEventManager
+        {
+            public readonly List<PluginEvent> Raised = new List<PluginEvent>();
+
+            public void RegisterEvent(SinglePlugin plugin, string name) { }
+
+            public void RaiseEvent(IPluginInfo sender, PluginEvent e) { lock (Raised) Raised.Add(e); }
+
+            public void ReleaseEventHandler(SinglePlugin plugin) { }
+        }
+
+        /// <summary>
+        /// GpsPlugin with the fields that Stop and the caster's handlers use, filled as its field
+        /// initializers, MEF and OnImportsSatisfied fill them. Its constructor can't run here: it
+        /// stores the settings object's field, and that type builds a WPF control.
+        /// </summary>
+        private static GpsPlugin Plugin(EventLog events, NmeaCasterNPC caster)
+        {
+            var plugin = (GpsPlugin)RuntimeHelpers.GetUninitializedObject(typeof(GpsPlugin));
+            Action<string, object> set = (name, value) => typeof(GpsPlugin).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(plugin, value);
+            set("PUBLISHED_MESSAGES", new[] { "gps:nmea", "gps:position", "gps:status", "gps:time", "gps:vdm", "gps:vdo", "Notification", "gps:timeout", "gps:error" });
+            set("_locker", new object());
+            set("_positionStack", Activator.CreateInstance(typeof(GpsPlugin).GetNestedType("PositionStack", BindingFlags.NonPublic), true));
+            set("_eventManager", events);
+            set("_caster", caster);
+            caster.ParsedSentence += (NmeaEventHandler<Sentence>)Delegate.CreateDelegate(typeof(NmeaEventHandler<Sentence>), plugin, "caster_ParsedSentence");
+            return plugin;
+        }
+
+        [Fact]
+        public void StopEventEndsNavigation()
+        {
+            var plugin = Plugin(new EventLog(), new NmeaCasterNPC());
+            var started = typeof(GpsPlugin).GetField("_isNavisStarted", BindingFlags.NonPublic | BindingFlags.Instance);
+            started.SetValue(plugin, true); // as the "start" event leaves it
+
+            plugin.NotifyEvent(null, new PluginEvent("stop"));
+
+            // Settings updates restart the sources only while navigation is started.
+            Assert.False((bool)started.GetValue(plugin));
+        }
+
+        [Theory]
+        [InlineData("1.5,0.9", 3, Quality.Received)]
+        [InlineData("2.5,1.3", 3, Quality.No)]
+        [InlineData("4.0,3.5", 3, Quality.Bad)]
+        [InlineData("4.0,3.5", 4, Quality.Gps)]
+        public void GsaQualityFollowsTheDops(string pdopHdop, int fixMode, Quality quality)
+        {
+            var events = new EventLog();
+            var caster = new NmeaCasterNPC();
+            Plugin(events, caster);
+            var source = new VirtualSourceHandlerNPC("GNSS");
+            source.Start();
+            caster.AddSource(source);
+
+            source.Read(Encoding.ASCII.GetBytes("$GPGSA,A," + fixMode + ",04,05,,09,12,,,24,,,,," + pdopHdop + ",2.1\r\n"));
+
+            var status = events.Raised.Single(e => e.Name == "gps:status");
+            Assert.Equal(quality, status.Data["quality"]);
         }
 
         /// <summary>
