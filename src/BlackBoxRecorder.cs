@@ -255,7 +255,7 @@ namespace GpsPlugin
                         catch (Exception ex2)
                         {
                             fullName = null;
-                            Logger.ErrorException(ex.Message, ex);
+                            Logger.ErrorException(ex2.Message, ex2);
 
                             // Keeps Restart from moving or deleting the files that could not be
                             // saved.
@@ -314,7 +314,7 @@ namespace GpsPlugin
                     }
                     catch (Exception ex)
                     {
-                        Logger.Debug(string.Format("Trouble to delete old BlackBox file", ex.Message));
+                        Logger.Debug(string.Format("Trouble to delete old BlackBox file ==> {0}", ex.Message));
                         // When rotation fails no writer is started, so recording stays off until
                         // the next Restart.
                         noUse = true;

@@ -202,7 +202,7 @@ namespace GpsPlugin
                             // is taken from the old position.
                             if (_lastProgress != Progress)
                             {
-                                fileStream.Position = (int)(Progress * fileStream.Length);
+                                fileStream.Position = (long)(Progress * fileStream.Length);
                                 current = null;
                                 fileStream.ReadLine();
                             }

@@ -133,6 +133,8 @@ namespace GpsPlugin {
 					timer.Dispose();
 				}
 
+				// Unhooked, so a settings update after teardown no longer reaches the cleared timer.
+				this._properties.Updated -= _properties_Updated;
 
 
 			}
@@ -865,17 +867,21 @@ namespace GpsPlugin {
 
 			public PositionItem Last {
 				get {
-					return _queue.LastOrDefault();
+					lock (_locker) {
+						return _queue.LastOrDefault();
+					}
 				}
 			}
 
 			public double Altitude {
 				get {
-					if (!HasFix || _queue.Count == 0) {
-						return double.NaN;
+					lock (_locker) {
+						if (!HasFix || _queue.Count == 0) {
+							return double.NaN;
+						}
+						else
+							return _queue.Last().Altitude;
 					}
-					else
-						return _queue.Last().Altitude;
 				}
 			}
 
@@ -884,17 +890,19 @@ namespace GpsPlugin {
 
 			public double Speed {
 				get {
-					if (!(HasFix && _lastAveragePosition != null) || _currentAveragePosition == null) {
-						return double.NaN;
-					}
-					else {
-						if (!HasFix) _currentRawSpeed = double.NaN;
-						var length = _lastAveragePosition.Position.Distance(_currentAveragePosition.Position);
-						// Distance over the time between the two window midpoints, times 1.943844
-						// to turn m/s into knots when Distance returns metres. Example: 20 m over
-						// 10 s is 2 m/s, about 3.89 kn. Equal time marks divide by zero and give
-						// infinity or NaN.
-						return length * 1.943844 / (_currentAveragePosition.TimeMark - _lastAveragePosition.TimeMark).TotalSeconds;
+					lock (_locker) {
+						if (!(HasFix && _lastAveragePosition != null) || _currentAveragePosition == null) {
+							return double.NaN;
+						}
+						else {
+							if (!HasFix) _currentRawSpeed = double.NaN;
+							var length = _lastAveragePosition.Position.Distance(_currentAveragePosition.Position);
+							// Distance over the time between the two window midpoints, times 1.943844
+							// to turn m/s into knots when Distance returns metres. Example: 20 m over
+							// 10 s is 2 m/s, about 3.89 kn. Equal time marks divide by zero and give
+							// infinity or NaN.
+							return length * 1.943844 / (_currentAveragePosition.TimeMark - _lastAveragePosition.TimeMark).TotalSeconds;
+						}
 					}
 				}
 			}
@@ -914,11 +922,13 @@ namespace GpsPlugin {
 
 			public double Course {
 				get {
-					if (!(HasFix && _lastAveragePosition != null) || _currentAveragePosition == null) {
-						return double.NaN;
+					lock (_locker) {
+						if (!(HasFix && _lastAveragePosition != null) || _currentAveragePosition == null) {
+							return double.NaN;
+						}
+						else
+							return _lastAveragePosition.Position.Bearing(GetAveragePosition(_queue).Position);
 					}
-					else
-						return _lastAveragePosition.Position.Bearing(GetAveragePosition(_queue).Position);
 				}
 			}
 

@@ -482,9 +482,13 @@ namespace GpsPlugin
             _worker.DoWork += (o, ea) => 
                 DoDetectPorts();
             // Hides the busy indicator whether detection succeeded, was declined in the dialog, or
-            // threw.
+            // threw; an error is shown to the user.
             _worker.RunWorkerCompleted += (o, ea) =>
+            {
                 IsBusy = false;
+                if (ea.Error != null)
+                    MessageBox.Show(ea.Error.Message, "Chyba detekce", MessageBoxButton.OK, MessageBoxImage.Error);
+            };
 
             IsBusy = true;
             BusyProgressValue = 0;

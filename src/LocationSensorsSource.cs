@@ -68,10 +68,11 @@ namespace GpsPlugin
         }
 
         /// <summary>
-        /// Each call creates a new watcher and does not dispose an earlier one.
+        /// Each call creates a new watcher; a started one is stopped and disposed first.
         /// </summary>
         public void Start()
         {
+            Stop();
             _watcher = new GeoCoordinateWatcher(GeoPositionAccuracy.High);
             _watcher.MovementThreshold = MovementThreshold;
             _watcher.PositionChanged += new EventHandler<GeoPositionChangedEventArgs<GeoCoordinate>>(_watcher_PositionChanged);

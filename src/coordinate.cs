@@ -179,12 +179,13 @@ namespace GpsPlugin
                 // co-incident points
                 return null;
             }
-            // Rounding can push the Acos argument just past 1 and give NaN, which is treated as a
+            // Rounding can push either Acos argument just past 1 and give NaN, which is treated as a
             // bearing of zero.
             var brngA = Math.Acos((Math.Sin(phi2) - Math.Sin(phi1) * Math.Cos(d12)) / (Math.Sin(d12) * Math.Cos(phi1)));
             if (double.IsNaN(brngA)) brngA = 0;          // protect against rounding
 
             var brngB = Math.Acos((Math.Sin(phi1) - Math.Sin(phi2) * Math.Cos(d12)) / (Math.Sin(d12) * Math.Cos(phi2)));
+            if (double.IsNaN(brngB)) brngB = 0;          // protect against rounding
 
             double brng12, brng21;
             // The sign of the longitude difference picks which side the initial bearings lie on,
@@ -255,6 +256,12 @@ namespace GpsPlugin
             // and 45.0.
             latMin = (int)Math.Floor(absLat * 60.0);
             latSec = (absLat * 60.0 - latMin) * 60.0;
+            // Seconds that print as 60.00 carry into the minutes, and 60 minutes into the degrees.
+            if (Math.Round(latSec, 2) >= 60.0)
+            {
+                latSec = 0.0;
+                if (++latMin == 60) { latMin = 0; latDeg++; }
+            }
 
             // degree, minute and second parts of longitude
             east = Longitude >= 0.0;
@@ -262,9 +269,12 @@ namespace GpsPlugin
             lonDeg = (int)Math.Floor(absLon);
             absLon -= lonDeg;
             lonMin = (int)Math.Floor(absLon * 60.0);
-            // Seconds come from a floating fraction and may print as 60.00 after rounding to two
-            // places.
             lonSec = (absLon * 60.0 - lonMin) * 60.0;
+            if (Math.Round(lonSec, 2) >= 60.0)
+            {
+                lonSec = 0.0;
+                if (++lonMin == 60) { lonMin = 0; lonDeg++; }
+            }
         }
 
         /// <summary>
