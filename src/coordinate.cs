@@ -317,21 +317,21 @@ namespace GpsPlugin
                     break;
 
                 case DM_FORMAT_NAME:
-                    int lad, lod;
-                    double lam, lam2;
-                    bool fn, fe;
-                    GetDM(out lad, out lam, out fn, out lod, out lam2, out fe);
-                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, lad, lam, fn ? NORTH_FORMAT : SOUTH_FORMAT);
-                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, lod, lam2, fe ? EAST_FORMAT : WEST_FORMAT);
+                    int dmLatDeg, dmLonDeg;
+                    double dmLatMin, dmLonMin;
+                    bool dmNorth, dmEast;
+                    GetDM(out dmLatDeg, out dmLatMin, out dmNorth, out dmLonDeg, out dmLonMin, out dmEast);
+                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, dmLatDeg, dmLatMin, dmNorth ? NORTH_FORMAT : SOUTH_FORMAT);
+                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, dmLonDeg, dmLonMin, dmEast ? EAST_FORMAT : WEST_FORMAT);
                     break;
 
                 case DMS_FORMAT_NAME:
-                    int lad3, lam3, lad4, lom3;
-                    double las, las2;
-                    bool fn2, fe2;
-                    GetDMS(out lad3, out lam3, out las, out fn2, out lad4, out lom3, out las2, out fe2);
-                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, lad3, lam3, las, fn2 ? NORTH_FORMAT : SOUTH_FORMAT);
-                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, lad4, lom3, las2, fe2 ? EAST_FORMAT : WEST_FORMAT);
+                    int dmsLatDeg, dmsLatMin, dmsLonDeg, dmsLonMin;
+                    double dmsLatSec, dmsLonSec;
+                    bool dmsNorth, dmsEast;
+                    GetDMS(out dmsLatDeg, out dmsLatMin, out dmsLatSec, out dmsNorth, out dmsLonDeg, out dmsLonMin, out dmsLonSec, out dmsEast);
+                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, dmsLatDeg, dmsLatMin, dmsLatSec, dmsNorth ? NORTH_FORMAT : SOUTH_FORMAT);
+                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, dmsLonDeg, dmsLonMin, dmsLonSec, dmsEast ? EAST_FORMAT : WEST_FORMAT);
                     break;
 
                 default:
@@ -364,19 +364,19 @@ namespace GpsPlugin
                     break;
 
                 case DM_FORMAT_NAME:
-                    int lad, lad2;
-                    double lam, lam2;
-                    bool fn, fe;
-                    GetDM(out lad, out lam, out fn, out lad2, out lam2, out fe);
-                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, lad, lam, fn ? NORTH_FORMAT : SOUTH_FORMAT);
+                    int dmLatDeg, dmLonDeg;
+                    double dmLatMin, dmLonMin;
+                    bool dmNorth, dmEast;
+                    GetDM(out dmLatDeg, out dmLatMin, out dmNorth, out dmLonDeg, out dmLonMin, out dmEast);
+                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, dmLatDeg, dmLatMin, dmNorth ? NORTH_FORMAT : SOUTH_FORMAT);
                     break;
 
                 case DMS_FORMAT_NAME:
-                    int lad3, lam3, lad4, lom3;
-                    double las, las2;
-                    bool fn2, fe2;
-                    GetDMS(out lad3, out lam3, out las, out fn2, out lad4, out lom3, out las2, out fe2);
-                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, lad3, lam3, las, fn2 ? NORTH_FORMAT : SOUTH_FORMAT);
+                    int dmsLatDeg, dmsLatMin, dmsLonDeg, dmsLonMin;
+                    double dmsLatSec, dmsLonSec;
+                    bool dmsNorth, dmsEast;
+                    GetDMS(out dmsLatDeg, out dmsLatMin, out dmsLatSec, out dmsNorth, out dmsLonDeg, out dmsLonMin, out dmsLonSec, out dmsEast);
+                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, dmsLatDeg, dmsLatMin, dmsLatSec, dmsNorth ? NORTH_FORMAT : SOUTH_FORMAT);
                     break;
 
                 default:
@@ -408,19 +408,19 @@ namespace GpsPlugin
                     break;
 
                 case DM_FORMAT_NAME:
-                    int lad, lod;
-                    double lam, lam2;
-                    bool fn, fe;
-                    GetDM(out lad, out lam, out fn, out lod, out lam2, out fe);
-                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, lod, lam2, fe ? EAST_FORMAT : WEST_FORMAT);
+                    int dmLatDeg, dmLonDeg;
+                    double dmLatMin, dmLonMin;
+                    bool dmNorth, dmEast;
+                    GetDM(out dmLatDeg, out dmLatMin, out dmNorth, out dmLonDeg, out dmLonMin, out dmEast);
+                    str.AppendFormat(formatProvider, DM_FORMAT_STRING, dmLonDeg, dmLonMin, dmEast ? EAST_FORMAT : WEST_FORMAT);
                     break;
 
                 case DMS_FORMAT_NAME:
-                    int lad2, lam3, lod3, lom3;
-                    double las, las2;
-                    bool fn2, fe2;
-                    GetDMS(out lad2, out lam3, out las, out fn2, out lod3, out lom3, out las2, out fe2);
-                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, lod3, lom3, las2, fe2 ? EAST_FORMAT : WEST_FORMAT);
+                    int dmsLatDeg, dmsLatMin, dmsLonDeg, dmsLonMin;
+                    double dmsLatSec, dmsLonSec;
+                    bool dmsNorth, dmsEast;
+                    GetDMS(out dmsLatDeg, out dmsLatMin, out dmsLatSec, out dmsNorth, out dmsLonDeg, out dmsLonMin, out dmsLonSec, out dmsEast);
+                    str.AppendFormat(formatProvider, DMS_FORMAT_STRING, dmsLonDeg, dmsLonMin, dmsLonSec, dmsEast ? EAST_FORMAT : WEST_FORMAT);
                     break;
 
                 default:
