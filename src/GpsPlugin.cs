@@ -359,14 +359,14 @@ namespace GpsPlugin {
 
 			for (int i = 0; i < cfgs.Length; i++) {
 				DevConfig cfg = cfgs[i];
-				bool empty = (cfg.IsActive == true && (cfg.IsGNSS == true || cfg.IsAIS == true || cfg.IsAutoPilot == true));
+				bool isUsed = (cfg.IsActive == true && (cfg.IsGNSS == true || cfg.IsAIS == true || cfg.IsAutoPilot == true));
 				String inf;
 				if (cfg.Configuration is SerialSourceConfig) {
 					inf = String.Format("{0} ({1})", cfg.Name, (cfg.Configuration as SerialSourceConfig).BaudRate);
 				} else {
 					inf = cfg.Name;
 				}
-				if (empty) ret += " " + inf;
+				if (isUsed) ret += " " + inf;
 
 			}
 
@@ -386,11 +386,11 @@ namespace GpsPlugin {
 				for (int i = 0; i < cfgs.Length; i++) {
 					DevConfig cfg = cfgs[i];
 
-					// Despite its name, the flag is true when the device is active and has at
-					// least one role, meaning the device should be opened.
-					bool empty = (cfg.IsActive == true && (cfg.IsGNSS == true || cfg.IsAIS == true || cfg.IsAutoPilot == true));
+					// True when the device is active and has at least one role, meaning the device
+					// should be opened.
+					bool isUsed = (cfg.IsActive == true && (cfg.IsGNSS == true || cfg.IsAIS == true || cfg.IsAutoPilot == true));
 
-					if (empty) {
+					if (isUsed) {
 
 						if (cfg.Configuration is LocationSensorSourceConfig) {
 							_locationSensorsSource = new LocationSensorsSource((LocationSensorSourceConfig)cfg.Configuration);
