@@ -395,8 +395,7 @@ namespace GpsPlugin
                 case OutputType.Zip:
                     using (var zipStream = new ZipOutputStream(backupFullPath))
                     {
-                        // Level 9 is the strongest compression.
-                        zipStream.CompressionLevel = ( CompressionLevel ) 9;
+                        zipStream.CompressionLevel = CompressionLevel.BestCompression;
                         zipStream.PutNextEntry(GetNameWithoutExtension(fii));
 
                         if (File.Exists(FullName0))
@@ -578,7 +577,7 @@ namespace GpsPlugin
 
                         using (var zipStream = new ZipOutputStream(fileName))
                         {
-                            zipStream.CompressionLevel = (CompressionLevel)9;
+                            zipStream.CompressionLevel = CompressionLevel.BestCompression;
                             zipStream.PutNextEntry(name);
                             WriteRecords(worker, zipStream);
                         }
