@@ -261,7 +261,7 @@ namespace GpsPlugin
                             // saved.
                             TimeLoop = int.MaxValue;
 
-                            throw ex2;
+                            throw;
                         }
                     }
 

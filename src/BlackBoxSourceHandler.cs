@@ -157,7 +157,7 @@ namespace GpsPlugin
             }
         }
 
-        private void _worker_RunWorkerCompleted(object sender, global::System.ComponentModel.RunWorkerCompletedEventArgs e)
+        private void _worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             Status = SourceHandlerStatus.Stopped;    
         }
@@ -257,7 +257,7 @@ namespace GpsPlugin
                                 OnReceived(current.Data);
                             }
                         }
-                        catch (ThreadAbortException ex) { throw ex; }
+                        catch (ThreadAbortException) { throw; }
                         catch (Exception ex)
                         {
                             logger.ErrorException(ex.Message, ex);

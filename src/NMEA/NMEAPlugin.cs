@@ -19,7 +19,7 @@ namespace GpsPlugin.NMEA
 		private const string GPS_NMEA = "gps:nmea";
 
         
-        private static readonly global::NLog.Logger Logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         [Import(typeof(IPluginEventManager))]
         private IPluginEventManager _eventManager = null;
