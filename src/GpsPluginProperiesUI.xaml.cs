@@ -352,7 +352,6 @@ namespace GpsPlugin
                     // Blocks until detection ends or is cancelled through the progress handler.
                     _detectedPorts = detector.Detect();
 
-                    // The argument 60 is passed to CheckAvailable as it stands.
                     if (LocationSensorsSource.CheckAvailable(60))
                         UpdateLocationSensorsConfingurations();
                     // Both updates are queued with BeginInvoke, so they run on the UI thread after

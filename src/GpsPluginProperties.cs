@@ -109,7 +109,6 @@ namespace GpsPlugin
             BlackBoxTimeLoop = MIN_BLACK_BOX_TIME_LOOP;
             IsChecksumEnabled = false;
             IsAntenaCalibrationEnabled = false;
-            // Example: 2 * 1000 = 2000.
             SentenceTimerInterval = 2 * 1000;
             Calibration = new GpsCalibration();
             GpsBaudRate = 38400;

@@ -22,14 +22,14 @@ using System.Linq;
 
 namespace GpsPlugin
 {
+    /// <summary>
+    /// Panel for starting, stopping and pausing NMEA sources. Its DataContext is a private
+    /// PropertyContainer.
+    /// </summary>
     [Export(typeof(IPluginWindow))] 
     [Export]
     public partial class NmeaSourceManagerWindow : System.Windows.Controls.UserControl, IPluginWindow, IPartImportsSatisfiedNotification
     {
-        /// <summary>
-        /// Panel for starting, stopping and pausing NMEA sources. Its DataContext is a private
-        /// PropertyContainer.
-        /// </summary>
         private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
         [Import]
