@@ -42,8 +42,8 @@ namespace GpsPlugin
         /// </summary>
         public static BlackBoxRecord Parse(string record)
         {
-            var t = record.Split(new char[] { FIELDS_DELIMITER });
-            return new BlackBoxRecord(DateTime.ParseExact(t[0], DATE_TIME_FORMAT, CultureInfo.InvariantCulture), t[1], Convert.ToBoolean(t[2]), Convert.FromBase64String(t[3]));
+            var fields = record.Split(new char[] { FIELDS_DELIMITER });
+            return new BlackBoxRecord(DateTime.ParseExact(fields[0], DATE_TIME_FORMAT, CultureInfo.InvariantCulture), fields[1], Convert.ToBoolean(fields[2]), Convert.FromBase64String(fields[3]));
         }
 
         public static BlackBoxRecord Parse(byte[] record)

@@ -384,10 +384,10 @@ namespace GpsPlugin
         {
             Logger.Debug("started");
 
-            var fii = new FileInfo(backupFullPath);
-            if (!System.IO.Directory.Exists(fii.Directory.FullName))
+            var backupFile = new FileInfo(backupFullPath);
+            if (!System.IO.Directory.Exists(backupFile.Directory.FullName))
             {
-                System.IO.Directory.CreateDirectory(fii.Directory.FullName);
+                System.IO.Directory.CreateDirectory(backupFile.Directory.FullName);
             }
 
             switch (Target)
@@ -396,7 +396,7 @@ namespace GpsPlugin
                     using (var zipStream = new ZipOutputStream(backupFullPath))
                     {
                         zipStream.CompressionLevel = CompressionLevel.BestCompression;
-                        zipStream.PutNextEntry(GetNameWithoutExtension(fii));
+                        zipStream.PutNextEntry(GetNameWithoutExtension(backupFile));
 
                         if (File.Exists(FullName0))
                         {
@@ -438,13 +438,13 @@ namespace GpsPlugin
 
                 case OutputType.Raw:
 
-                    using (var zipStream = new FileStream(backupFullPath, FileMode.Create))
+                    using (var backupStream = new FileStream(backupFullPath, FileMode.Create))
                     {
                         if (File.Exists(FullName0))
                         {
                             using (var fs = new FileStream(FullName0, FileMode.Open))
                             {
-                                fs.CopyTo(zipStream);
+                                fs.CopyTo(backupStream);
                             }
                         }
 
@@ -452,7 +452,7 @@ namespace GpsPlugin
                         {
                             using (var fs = new FileStream(FullName, FileMode.Open))
                             {
-                                fs.CopyTo(zipStream);
+                                fs.CopyTo(backupStream);
                             }
                         }
                     }

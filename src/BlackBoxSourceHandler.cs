@@ -228,18 +228,18 @@ namespace GpsPlugin
                                 // Speed scaling: SpeedFactor 0 keeps the recorded gap; 2 makes a
                                 // 1000 ms gap 3000 ms; -2 makes it 1000 / 3 = 333 ms. Negative
                                 // gaps, as after wrapping to the start, cause no sleep.
-                                var t = (int)(current.Time - previous.Time).TotalMilliseconds;
+                                var delay = (int)(current.Time - previous.Time).TotalMilliseconds;
 
                                 if (SpeedFactor < 0)
                                 {
-                                    t /= -(SpeedFactor - 1);
+                                    delay /= -(SpeedFactor - 1);
                                 }
                                 else
                                 {
-                                    t *= (SpeedFactor + 1);
+                                    delay *= (SpeedFactor + 1);
                                 }
 
-                                if (t > 0) Thread.Sleep(t);
+                                if (delay > 0) Thread.Sleep(delay);
                             }
 
                             var source = GetSource("BlackBox-" + current.Source);
