@@ -396,12 +396,11 @@ namespace GpsPlugin
                                     var existing = existingSerialPortConfigs.FirstOrDefault(espc => (espc.Configuration as SerialSourceConfig).Port == pn);
                                     if (existing == null)
                                     {
-                                        DevConfig newDCfg = new DevConfig()
+                                        return new DevConfig()
                                         {
                                             Name = pn,
                                             Configuration = new SerialSourceConfig { Port = pn }
                                         };
-                                        return newDCfg;                                        
                                     }
                                     else
                                     {

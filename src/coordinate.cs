@@ -147,8 +147,7 @@ namespace GpsPlugin
             var brngP1P2 = p1.BearingInRad(p2);
             // The sign follows the side of the path p1 to p2 that this point lies on, positive to
             // the right; the km result is scaled by 1000 to give metres.
-            var dist = Math.Asin(Math.Sin(distP1P3 / R) * Math.Sin(brngP1P3 - brngP1P2)) * R * 1000;   // meters
-            return dist;
+            return Math.Asin(Math.Sin(distP1P3 / R) * Math.Sin(brngP1P3 - brngP1P2)) * R * 1000;   // meters
         }
 
         /**
